@@ -7,7 +7,7 @@ namespace ShopCartMod
 {
     internal sealed class ShoppingCartUndercarriagePassThrough : MonoBehaviour
     {
-        private Collider[] _supports;
+        [SerializeField] private Collider[] _supports;
         private Collider[] _basketShell;
         private PhysGrabObject _owner;
         private readonly HashSet<int> _supportsIgnored = new HashSet<int>();
