@@ -6,9 +6,9 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum PrimitiveType { Cylinder = 2, Cube = 3 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum PhysicMaterialCombine { Average, Minimum, Multiply, Maximum }
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic = 2 }
+    public enum PhysicMaterialCombine { Average, Minimum = 2 }
 
     public class PhysicMaterial : Object
     {
