@@ -92,7 +92,9 @@ public class SpawnTests
         {
             Assert.NotNull(model.Find(part));
         }
-        TextMeshProAssert(model, cart);
+        Transform rear = cart.valueScreen.displayText.transform;
+        Assert.Same(model.Find("Cart Total Display"), rear);
+        Host.AssertNear(-rear.forward, model.Find("Front Cart Total Display").forward);
         Assert.Same(model.Find("Shopping Cart Exact Contents Trigger"), cart.inCart);
         Transform handle = model.Find("Shopping Cart Handle Grab Point");
         Assert.Same(handle, cart.cartGrabPoint);
@@ -100,14 +102,6 @@ public class SpawnTests
         PhysGrabObjectGrabArea.GrabArea area = Assert.Single(prefab.GetComponent<PhysGrabObjectGrabArea>().grabAreas);
         Assert.Same(model.Find("Red Handle Steering Area"), area.grabAreaTransform);
         Assert.NotNull(area.grabAreaEventOnStart);
-    }
-
-    private static void TextMeshProAssert(Transform model, PhysGrabCart cart)
-    {
-        Transform rear = cart.valueScreen.displayText.transform;
-        Assert.Same(model.Find("Cart Total Display"), rear);
-        Transform front = model.Find("Front Cart Total Display");
-        Host.AssertNear(-rear.forward, front.forward);
     }
 
     [Fact]
