@@ -26,14 +26,14 @@ internal static class ShoppingCartVisuals
 
     internal static void Build(GameObject prefab, PhysGrabCart cart)
     {
-        if (prefab == null || cart == null || prefab.transform.Find("SHOPPING C.A.R.T. Model") != null) return;
+        if (prefab == null || cart == null || prefab.transform.Find(ShopCartPlugin.DisplayName + " Model") != null) return;
 
         EnsureMaterials(prefab.GetComponentsInChildren<Renderer>(true).Select(r => r.sharedMaterial).FirstOrDefault(m => m != null));
         foreach (var renderer in prefab.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
         float wheelY = FindPhysicalFloor(prefab);
         DisableOriginalSolidColliders(prefab);
         DisableOriginalCartTriggers(prefab);
-        var root = new GameObject("SHOPPING C.A.R.T. Model").transform;
+        var root = new GameObject(ShopCartPlugin.DisplayName + " Model").transform;
         root.SetParent(prefab.transform, false);
         root.localPosition = new Vector3(0f, wheelY, 0f);
 
