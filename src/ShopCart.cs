@@ -43,9 +43,8 @@ internal sealed class ShopCartMarker : MonoBehaviour
         PhysGrabCart cart = GetComponent<PhysGrabCart>();
         _screen = cart != null ? cart.valueScreen : GetComponentInChildren<ValueScreen>(true);
         _display = _screen != null ? _screen.displayText : GetComponentInChildren<TextMeshPro>(true);
-        Transform model = transform.Find(ShopCartPlugin.DisplayName + " Model");
-        _model = model;
-        _displays = model != null ? model.GetComponentsInChildren<TextMeshPro>(true) : new[] { _display };
+        _model = transform.Find(ShopCartPlugin.DisplayName + " Model");
+        _displays = _model != null ? _model.GetComponentsInChildren<TextMeshPro>(true) : new[] { _display };
         _instance = this;
         ContainedItems.Clear();
         ItemAttributes attributes = GetComponent<ItemAttributes>();

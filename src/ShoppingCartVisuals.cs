@@ -157,8 +157,7 @@ internal static class ShoppingCartVisuals
         Part("Front Dashboard Face", PrimitiveType.Cube, root, new Vector3(0f, 0.99f, 0.802f), new Vector3(0.74f, 0.25f, 0.018f), Vector3.zero, _screen);
 
         if (cart.valueScreen == null) return;
-        TextMeshPro source = cart.valueScreen.displayText;
-        TextMeshPro display = source;
+        TextMeshPro display = cart.valueScreen.displayText;
         if (display == null)
         {
             display = new GameObject("Cart Total Display", typeof(RectTransform), typeof(TextMeshPro))
@@ -183,7 +182,7 @@ internal static class ShoppingCartVisuals
         display.text = "$0K\n0 ITEMS | EMPTY";
         cart.valueScreen.displayText = display;
 
-        TextMeshPro front = UnityEngine.Object.Instantiate(display.gameObject, root).GetComponent<TextMeshPro>();
+        TextMeshPro front = Object.Instantiate(display.gameObject, root).GetComponent<TextMeshPro>();
         front.gameObject.name = "Front Cart Total Display";
         front.transform.localPosition = new Vector3(0f, 0.99f, 0.815f);
         front.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
