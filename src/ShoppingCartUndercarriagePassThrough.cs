@@ -42,8 +42,8 @@ namespace ShopCartMod
                 return;
             _nextScan = Time.fixedTime + 0.04f;
 
-            var storageLayer = LayerMask.NameToLayer("PhysGrabObject");
-            var layerMask = storageLayer >= 0 ? (1 << storageLayer) : ~0;
+            var itemLayer = LayerMask.NameToLayer("PhysGrabObject");
+            var layerMask = itemLayer >= 0 ? (1 << itemLayer) : ~0;
 
             var count = Physics.OverlapBoxNonAlloc(
                 transform.TransformPoint(new Vector3(0f, 0.2f, 0.01f)),

@@ -221,15 +221,15 @@ internal static class ShoppingCartVisuals
         }
         root.gameObject.AddComponent<ShoppingCartUndercarriagePassThrough>().Configure(passthroughSupports.ToArray());
 
-        var support = root.gameObject.AddComponent<BoxCollider>();
-        support.center = new Vector3(0f, 0.18f, 0.01f);
-        support.size = new Vector3(1.38f, 0.40f, 1.42f);
-        support.isTrigger = true;
+        var undercarriageTrigger = root.gameObject.AddComponent<BoxCollider>();
+        undercarriageTrigger.center = new Vector3(0f, 0.18f, 0.01f);
+        undercarriageTrigger.size = new Vector3(1.38f, 0.40f, 1.42f);
+        undercarriageTrigger.isTrigger = true;
     }
 
     private static void AddLowerRimGrabColliders(Transform root)
     {
-        var probes = new Collider[]
+        var rimGrabColliders = new Collider[]
         {
             ColliderBox("Lower Left Rim Grab", root, new Vector3(-0.53f, 0.405f, -0.035f), new Vector3(0.11f, 0.10f, 1.12f)),
             ColliderBox("Lower Right Rim Grab", root, new Vector3(0.53f, 0.405f, -0.035f), new Vector3(0.11f, 0.10f, 1.12f)),
@@ -237,7 +237,7 @@ internal static class ShoppingCartVisuals
             ColliderBox("Lower Rear Rim Grab", root, new Vector3(0f, 0.405f, -0.57f), new Vector3(1.06f, 0.10f, 0.10f))
         };
         var passthrough = root.GetComponent<ShoppingCartUndercarriagePassThrough>();
-        if (passthrough != null) passthrough.AddSupports(probes);
+        if (passthrough != null) passthrough.AddSupports(rimGrabColliders);
     }
 
     private static void ConfigureCartContentsTrigger(Transform root, PhysGrabCart cart)
@@ -307,10 +307,10 @@ internal static class ShoppingCartVisuals
 
     private static void ConfigureHandle(GameObject prefab, Transform root, PhysGrabCart cart)
     {
-        var pulling = new GameObject("Shopping Cart Handle Grab Point");
-        pulling.transform.SetParent(root, false);
-        pulling.transform.localPosition = new Vector3(0f, 1.23f, -0.91f);
-        var point = pulling.transform;
+        var grabPoint = new GameObject("Shopping Cart Handle Grab Point");
+        grabPoint.transform.SetParent(root, false);
+        grabPoint.transform.localPosition = new Vector3(0f, 1.23f, -0.91f);
+        var point = grabPoint.transform;
         CartGrabPointField?.SetValue(cart, point);
         HandlePointField?.SetValue(cart, point);
 
